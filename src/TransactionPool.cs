@@ -90,10 +90,11 @@ namespace Sage.Data.AOF
 							removedIds = new ArrayList();
 						}
 						removedIds.Add( info.Id ) ;
-						// Connection is read after Rollback; an exception here escapes the timer
-						// callback, and the remaining entries are not removed.
+						// Connection is read before Rollback, which clears it; an exception here
+						// escapes the timer callback, and the remaining entries are not removed.
+						IDbConnection connection = info.Transaction.Connection ;
 						info.Transaction.Rollback();
-						info.Provider.ReleaseConnection( info.Transaction.Connection ) ;
+						info.Provider.ReleaseConnection( connection ) ;
 
 						string message = string.Format(Thread.CurrentThread.CurrentCulture, 
 							StringTable.GetString("TransactionTimeoutFormat"), info.Creator, info.LastAccessed) ;
