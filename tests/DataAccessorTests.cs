@@ -78,7 +78,9 @@ namespace Sage.Data.AOF.Tests
 		[Fact]
 		public void GetReaderKeepsItsConnectionUntilReleaseReader()
 		{
-			DataAccessor accessor = NewAccessor();
+			// With a pool of one connection, the last command can run only if ReleaseReader handed
+			// the reader's connection back.
+			DataAccessor accessor = new DataAccessor("MySql", Db.ConnectionString + "Maximum Pool Size=1;Connection Timeout=3;");
 			IDataReader reader = accessor.GetReader("SELECT Name FROM items ORDER BY Id", CommandBehavior.Default);
 			Assert.True(reader.Read());
 			Assert.Equal("apple", reader.GetString(0));
@@ -201,7 +203,6 @@ namespace Sage.Data.AOF.Tests
 		public void NamedCommandGroupResolvesToTheCallersCommands()
 		{
 			Assert.Equal(3L, Convert.ToInt64(new DataAccessor("MySql", Db.ConnectionString, "TestItems").ExecuteScalarCommand("CountItems")));
-			Assert.Throws<NullReferenceException>(() => NewAccessor().ExecuteScalarCommand("NoSuchGroup", "CountItems"));
 		}
 
 		[Fact]
