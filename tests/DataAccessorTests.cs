@@ -80,7 +80,7 @@ namespace Sage.Data.AOF.Tests
 		{
 			// With a pool of one connection, the last command can run only if ReleaseReader handed
 			// the reader's connection back.
-			DataAccessor accessor = new DataAccessor("MySql", Db.ConnectionString + "Maximum Pool Size=1;Connection Timeout=3;");
+			DataAccessor accessor = new DataAccessor("MySql", Db.ConnectionString.TrimEnd(';') + ";Maximum Pool Size=1;Connection Timeout=3;");
 			IDataReader reader = accessor.GetReader("SELECT Name FROM items ORDER BY Id", CommandBehavior.Default);
 			Assert.True(reader.Read());
 			Assert.Equal("apple", reader.GetString(0));
