@@ -29,12 +29,16 @@ namespace Example
 			create.CommandGroup = raw;
 			create.Command = "CREATE TABLE IF NOT EXISTS example_items (Id INT AUTO_INCREMENT PRIMARY KEY, Name VARCHAR(100) NOT NULL)";
 			wrapper.SubAgents.Add(create);
+			ExecuteNonQueryCommandAgent createProcedure = new ExecuteNonQueryCommandAgent();
+			createProcedure.CommandGroup = raw;
+			createProcedure.Command = "CREATE PROCEDURE IF NOT EXISTS example_add_item(IN ItemName VARCHAR(100)) INSERT INTO example_items (Name) VALUES (ItemName)";
+			wrapper.SubAgents.Add(createProcedure);
 			for(int i = 1; i < args.Length; i++)
 			{
 				ExecuteNonQueryCommandAgent insert = new ExecuteNonQueryCommandAgent();
 				insert.CommandGroup = raw;
-				insert.Command = "INSERT INTO example_items (Name) VALUES ('[!String:Name]')";
-				insert.SetWorkingSetValueOnActivate("Name", args[i]);
+				insert.Command = "Call example_add_item [!String:ItemName]";
+				insert.SetWorkingSetValueOnActivate("ItemName", args[i]);
 				wrapper.SubAgents.Add(insert);
 			}
 			wrapper.Activate(workingSet);
