@@ -39,12 +39,13 @@ namespace Sage.Data.AOF
 			get{return _additionalflags;}
 		}
 		/// <summary>
-		/// Copies the db type and parameters but not AdditionalFlags, so flags set on the original
-		/// are absent on the clone.
+		/// Copies the db type, AdditionalFlags and parameters, so the clone has the original's
+		/// connection string.
 		/// </summary>
 		protected virtual void SetInstanceData(ConnectionInfo connectionInfo)
 		{
 			connectionInfo._dbType = this._dbType;
+			connectionInfo._additionalflags = this._additionalflags;
 			foreach(string parameterName in this._parameters.Keys)
 			{
 				connectionInfo.SetParameter(parameterName,this._parameters[parameterName]);

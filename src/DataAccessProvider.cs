@@ -368,23 +368,34 @@ namespace Sage.Data.AOF
 		}
 
 		/// <summary>
-		/// Binds the parameters and their current values to the command text passed in.
+		/// Binds the parameters and their current values to the command passed in, as command parameters.
 		/// </summary>
 		/// <remarks>This should never get called if the call is to a Stored Procedure, as SP's take parameters (whereas SQL Statements
 		/// can have parameters bound to in the statement.)</remarks>
 		/// <param name="command">database command</param>
 		/// <param name="commandText">command text with parameter tokens to bind to</param>
 		/// <param name="parameters">working set to bind from</param>
-		/// <returns>The commandText with all parameters correctly substituted.</returns>
+		/// <returns>The commandText with each parameter token replaced by its parameter marker.</returns>
 		protected virtual string BindParametersToCommandText(IDbCommand command, string commandText, WorkingSet parameters)
 		{
 			var returnText = commandText;
 			ParameterInfo[] definedParams = GetDefinedParameters(commandText);
 
-			//for all defined parameters, set the value according to the managed provider
+			//for all defined parameters, set the value according to the managed provider: each token,
+			//with the quotes around it if it has them, becomes the marker of a command parameter
 			foreach(ParameterInfo pinfo in definedParams)
-				returnText = returnText.Replace(pinfo.Token, Convert.ToString(
-					parameters.GetValue(pinfo.Name), Thread.CurrentThread.CurrentCulture));
+			{
+				string marker = "@" + pinfo.Name;
+				returnText = returnText.Replace("'" + pinfo.Token + "'", marker).Replace(pinfo.Token, marker);
+				if(!command.Parameters.Contains(marker))
+				{
+					IDbDataParameter param = command.CreateParameter();
+					param.DbType = pinfo.Type;
+					param.ParameterName = marker;
+					param.Value = parameters.GetValue(pinfo.Name);
+					command.Parameters.Add(param);
+				}
+			}
 
 			return returnText;
 		}

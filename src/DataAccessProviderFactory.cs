@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Threading;
 using Sage.Activation;
 using Sage.Diagnostics;
@@ -95,6 +96,7 @@ namespace Sage.Data.AOF
 				}
 
 				EventLogger.WriteMessage(GetType().Name, msg, MessageType.Error);
+				throw new DataException(msg, e);
 			}
 
 			return provider;

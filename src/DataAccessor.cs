@@ -1059,24 +1059,31 @@ namespace Sage.Data.AOF
         {
             try
             {
-                // Only commandGroup is validated, twice, and commandName is not. An empty name
-                // goes straight to the command lookup.
                 ArgumentValidator.ValidateNonEmptyString(commandGroup, "commandGroup", GetType().Name);
-                ArgumentValidator.ValidateNonEmptyString(commandGroup, "commandGroup", GetType().Name);
+                ArgumentValidator.ValidateNonEmptyString(commandName, "commandName", GetType().Name);
                 // The connection is deliberately not released in a finally block, because the
                 // returned reader still depends on it. If anything fails before the reader is
-                // registered below, this method does not release the connection.
+                // opened, the connection is released before the exception goes on.
                 IDbConnection conn = Provider.GetConnection();
-                IDbCommand command = conn.CreateCommand();
-                if (workingSet == null)
+                IDataReader reader;
+                try
                 {
-                    Provider.ApplyCommandInfo(command, CommandFactory.Commands(commandGroup).Command(commandName));
+                    IDbCommand command = conn.CreateCommand();
+                    if (workingSet == null)
+                    {
+                        Provider.ApplyCommandInfo(command, CommandFactory.Commands(commandGroup).Command(commandName));
+                    }
+                    else
+                    {
+                        Provider.ApplyCommandInfo(command, CommandFactory.Commands(commandGroup).Command(commandName), workingSet);
+                    }
+                    reader = command.ExecuteReader(readerBehavior);
                 }
-                else
+                catch
                 {
-                    Provider.ApplyCommandInfo(command, CommandFactory.Commands(commandGroup).Command(commandName), workingSet);
+                    Provider.ReleaseConnection(conn);
+                    throw;
                 }
-                IDataReader reader = command.ExecuteReader(readerBehavior);
                 if (_readerConnections == null)
                 {
                     _readerConnections = new Hashtable();

@@ -169,7 +169,7 @@ namespace Sage.Data.AOF
 
 		private RowColumnException(SerializationInfo info, StreamingContext context) : base( info, context) {
 			_rowInError = info.GetInt32("RowInError") ;
-			_message = info.GetString("Message") ;
+			_message = info.GetString("RowColumnMessage") ;
 			_action = (DataRowAction) info.GetValue("Action", typeof(DataRowAction)) ;
 			_columnInError = info.GetString("BadColumnName") ;
 			_row = (DataRow) info.GetValue("Row", typeof(DataRow)) ;
@@ -311,9 +311,11 @@ namespace Sage.Data.AOF
 		public override void GetObjectData(SerializationInfo info,StreamingContext context) {
 			info.AddValue("RowInError", _rowInError) ;
 			info.AddValue("Action", _action) ;
-			info.AddValue("Message", _message) ;
+			// Exception writes its own "Message".
+			info.AddValue("RowColumnMessage", _message) ;
 			info.AddValue("BadColumnName", _columnInError) ;
-			info.AddValue("Row", _row) ;
+			// A DataRow can't be serialized: the row stays behind, and a deserialized exception has none.
+			info.AddValue("Row", null) ;
 
 			info.AddValue("MessageType", _messageType) ;
 			info.AddValue("MessageHint", _messageHint) ;

@@ -15,8 +15,9 @@ namespace Sage.Data.AOF
 		private TransactionPool(){}
 
 		public static bool Contains(int transactionId) {
-			// Reads the list without the lock that writers hold.
-			return _pool.Contains( transactionId ) ;
+			lock ( typeof( TransactionPool ) ) {
+				return _pool.Contains( transactionId ) ;
+			}
 		}
 
 		public static int Add(TransactionInfo info) {
@@ -90,11 +91,25 @@ namespace Sage.Data.AOF
 							removedIds = new ArrayList();
 						}
 						removedIds.Add( info.Id ) ;
-						// Connection is read before Rollback, which clears it; an exception here
-						// escapes the timer callback, and the remaining entries are not removed.
-						IDbConnection connection = info.Transaction.Connection ;
-						info.Transaction.Rollback();
-						info.Provider.ReleaseConnection( connection ) ;
+						// Connection is read before Rollback, which clears it. The provider still holds
+						// the transaction id, so its ReleaseConnection leaves the connection open, and
+						// it is disposed here. A failure is logged, so that the timer callback goes on
+						// and every expired entry is removed.
+						IDbConnection connection = null ;
+						try {
+							connection = info.Transaction.Connection ;
+							info.Transaction.Rollback();
+							info.Provider.ReleaseConnection( connection ) ;
+						}
+						catch ( Exception e ) {
+							Sage.Diagnostics.EventLogger.WriteMessage("Transaction Pool", e.Message, 
+								Sage.Diagnostics.MessageType.Error) ;
+						}
+						finally {
+							if ( connection != null ) {
+								connection.Dispose() ;
+							}
+						}
 
 						string message = string.Format(Thread.CurrentThread.CurrentCulture, 
 							StringTable.GetString("TransactionTimeoutFormat"), info.Creator, info.LastAccessed) ;

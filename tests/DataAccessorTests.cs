@@ -45,6 +45,8 @@ namespace Sage.Data.AOF.Tests
 			ws.AddValue("Last", "plum");
 			DataTable table = NewAccessor().GetDataTable(Raw, "SELECT Name FROM items WHERE Qty >= [!Int32:MinQty] AND Name <> '[!String:Last]'", ws);
 			Assert.Equal("pear", ((DataRow)Assert.Single(table.Rows))["Name"]);
+			// A value goes as a parameter, so a quote in it is only data.
+			Assert.Empty(NewAccessor().GetDataTable(Raw, "SELECT Name FROM items WHERE Name = [!String:Name]", Values("Name", "it's")).Rows);
 
 			DataException e = Assert.Throws<DataException>(() => NewAccessor().GetDataTable(Raw, "SELECT 1; SELECT 2"));
 			Assert.Equal(Db.Text("ToManyDataTables", 2), e.Message);
@@ -86,6 +88,8 @@ namespace Sage.Data.AOF.Tests
 			Assert.Equal("apple", reader.GetString(0));
 			accessor.ReleaseReader(reader);
 			Assert.True(reader.IsClosed);
+			// A reader that fails to open hands its connection back too.
+			Assert.Throws<MySqlException>(() => accessor.GetReader("SELECT * FROM no_such_table", CommandBehavior.Default));
 			Assert.Equal(3L, Convert.ToInt64(accessor.ExecuteScalarCommand("SELECT COUNT(*) FROM items")));
 		}
 
@@ -191,18 +195,33 @@ namespace Sage.Data.AOF.Tests
 		{
 			int id = NewAccessor().BeginTransaction(0);
 			new DataAccessor("MySql", id).ExecuteNonQueryCommand("DELETE FROM items");
+			IDbConnection connection = new DataAccessor("MySql", id).Provider.GetConnection();
+			// A second idle transaction whose connection the server has ended, so its rollback fails.
+			int broken = NewAccessor().BeginTransaction(0);
+			Db.Execute("KILL " + new DataAccessor("MySql", broken).ExecuteScalarCommand("SELECT CONNECTION_ID()"));
 			typeof(DataAccessor).Assembly.GetType("Sage.Data.AOF.TransactionPool")
 				.GetMethod("TransactionMonitor", BindingFlags.NonPublic | BindingFlags.Static)
 				.Invoke(null, new object[] { null });
 
 			Assert.Equal(3L, Db.Count());
+			Assert.Equal(ConnectionState.Closed, connection.State);
 			Assert.Throws<DataException>(() => new DataAccessor("MySql", id).ExecuteScalarCommand("SELECT 1"));
+			Assert.Throws<DataException>(() => new DataAccessor("MySql", broken).ExecuteScalarCommand("SELECT 1"));
 		}
 
 		[Fact]
 		public void NamedCommandGroupResolvesToTheCallersCommands()
 		{
 			Assert.Equal(3L, Convert.ToInt64(new DataAccessor("MySql", Db.ConnectionString, "TestItems").ExecuteScalarCommand("CountItems")));
+		}
+
+		[Fact]
+		public void AConfiguredClassThatCannotBeCreatedIsADataExceptionNamingIt()
+		{
+			DataException e = Assert.Throws<DataException>(() => new DataAccessor("MySqlMissing", Db.ConnectionString).ExecuteScalarCommand("SELECT 1"));
+			Assert.Contains("NoSuchProvider", e.Message);
+			e = Assert.Throws<DataException>(() => new DataAccessor("MySql", Db.ConnectionString, "MissingItems").ExecuteScalarCommand("CountItems"));
+			Assert.Contains("NoSuchCommands", e.Message);
 		}
 
 		[Fact]
@@ -235,6 +254,7 @@ namespace Sage.Data.AOF.Tests
 
 			IConnectionInfo clone = info.Clone();
 			Assert.Equal("MySql", clone.DBType);
+			Assert.Equal(info.ConnectionString, clone.ConnectionString);
 			Assert.Equal("plum", ((DataRow)Assert.Single(new DataAccessor(clone).GetDataTable(Raw, "Call ItemsFrom [!Int32:MinId]").Rows))["Name"]);
 		}
 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Data;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using Sage.AOF;
 using Xunit;
 
@@ -97,6 +99,15 @@ namespace Sage.Data.AOF.Tests
 			RowColumnException e = new RowColumnException(row, DataRowAction.Change);
 			Assert.Equal("row is wrong\r\nname is wrong", e.Message);
 			Assert.Equal(1, e.RowInError);
+
+			// It crosses a serialization boundary with its message and index, without the row.
+			BinaryFormatter formatter = new BinaryFormatter();
+			MemoryStream stream = new MemoryStream();
+			formatter.Serialize(stream, e);
+			stream.Position = 0;
+			RowColumnException copy = (RowColumnException)formatter.Deserialize(stream);
+			Assert.Equal(e.Message, copy.Message);
+			Assert.Equal(1, copy.RowInError);
 
 			e.ClearRowErrors();
 			Assert.False(row.HasErrors);
