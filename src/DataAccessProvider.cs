@@ -280,7 +280,7 @@ namespace Sage.Data.AOF
 
 			int nParenIndex = text.IndexOf("[!");
 			if(nParenIndex > 0)
-				text = text.Substring(0, nParenIndex - 1);
+				text = text.Substring(0, nParenIndex).TrimEnd();
 			return text;
 		}
 
@@ -466,10 +466,20 @@ namespace Sage.Data.AOF
 		public int BeginTransaction(IsolationLevel isoLevel)
 		{
 			ValidateNoActiveTransaction();
-			IDbTransaction dbTransaction = GetConnection().BeginTransaction(isoLevel);
-			TransactionInfo tInfo = new TransactionInfo(dbTransaction, (IDataAccessProvider)this);
+			IDbConnection connection = GetConnection();
+			try
+			{
+				IDbTransaction dbTransaction = connection.BeginTransaction(isoLevel);
+				TransactionInfo tInfo = new TransactionInfo(dbTransaction, (IDataAccessProvider)this);
 
-			_transactionId = TransactionPool.Add(tInfo);
+				_transactionId = TransactionPool.Add(tInfo);
+			}
+			catch
+			{
+				//no transaction holds the new connection yet, so it is closed here
+				ReleaseConnection(connection);
+				throw;
+			}
 			return _transactionId;
 		}
 
@@ -480,10 +490,20 @@ namespace Sage.Data.AOF
 		public int BeginTransaction()
 		{
 			ValidateNoActiveTransaction();
-			IDbTransaction dbTransaction = GetConnection().BeginTransaction();
-			TransactionInfo tInfo = new TransactionInfo(dbTransaction, (IDataAccessProvider)this);
+			IDbConnection connection = GetConnection();
+			try
+			{
+				IDbTransaction dbTransaction = connection.BeginTransaction();
+				TransactionInfo tInfo = new TransactionInfo(dbTransaction, (IDataAccessProvider)this);
 
-			_transactionId = TransactionPool.Add(tInfo);
+				_transactionId = TransactionPool.Add(tInfo);
+			}
+			catch
+			{
+				//no transaction holds the new connection yet, so it is closed here
+				ReleaseConnection(connection);
+				throw;
+			}
 			return _transactionId;
 		}
 
@@ -496,10 +516,20 @@ namespace Sage.Data.AOF
 		public int BeginTransaction(int timeout)
 		{
 			ValidateNoActiveTransaction();
-			IDbTransaction dbTransaction = GetConnection().BeginTransaction();
-			TransactionInfo tInfo = new TransactionInfo(dbTransaction, (IDataAccessProvider)this, timeout);
+			IDbConnection connection = GetConnection();
+			try
+			{
+				IDbTransaction dbTransaction = connection.BeginTransaction();
+				TransactionInfo tInfo = new TransactionInfo(dbTransaction, (IDataAccessProvider)this, timeout);
 
-			_transactionId = TransactionPool.Add(tInfo);
+				_transactionId = TransactionPool.Add(tInfo);
+			}
+			catch
+			{
+				//no transaction holds the new connection yet, so it is closed here
+				ReleaseConnection(connection);
+				throw;
+			}
 			return _transactionId;
 		}
 

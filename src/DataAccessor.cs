@@ -657,13 +657,16 @@ namespace Sage.Data.AOF
                             tempDataSet.Locale = Thread.CurrentThread.CurrentCulture;
                             tempDataSet.Tables.Add(dataTable);
                             Provider.Update(tempDataSet, dataAdapter);
-                            // If Update throws, this removal is skipped and the table stays
-                            // attached to the temporary DataSet.
                             tempDataSet.Tables.Remove(dataTable);
                         }
                         finally
                         {
                             Provider.EndUpdate(conn);
+                            // If Update threw, the table is still in the temporary DataSet.
+                            if (dataTable.DataSet != null)
+                            {
+                                dataTable.DataSet.Tables.Remove(dataTable);
+                            }
                         }
                     }
                     else
@@ -784,6 +787,11 @@ namespace Sage.Data.AOF
                         finally
                         {
                             Provider.EndUpdate(conn);
+                            // If Update threw, the table is still in the temporary DataSet.
+                            if (dataTable.DataSet != null)
+                            {
+                                dataTable.DataSet.Tables.Remove(dataTable);
+                            }
                         }
                     }
                     else

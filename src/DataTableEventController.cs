@@ -124,6 +124,8 @@ namespace Sage.Data.AOF
 		public ColumnChangeHandler ColumnChangingHandlers(string columnName)
 		{
 			ValidateColumn(columnName);
+			// the handlers are found by the table's own spelling of the column name
+			columnName = _table.Columns[columnName].ColumnName;
 			ColumnChangeHandler ccHandler = null;
 			if(_registeredChangingHandlers.Contains(columnName))
 			{
@@ -147,6 +149,8 @@ namespace Sage.Data.AOF
 		public ColumnChangeHandler ColumnChangedHandlers(string columnName)
 		{
 			ValidateColumn(columnName);
+			// the handlers are found by the table's own spelling of the column name
+			columnName = _table.Columns[columnName].ColumnName;
 			ColumnChangeHandler ccHandler = null;
 			if(_registeredChangedHandlers.Contains(columnName))
 			{
