@@ -657,12 +657,11 @@ namespace Sage.Data.AOF
                             tempDataSet.Locale = Thread.CurrentThread.CurrentCulture;
                             tempDataSet.Tables.Add(dataTable);
                             Provider.Update(tempDataSet, dataAdapter);
-                            tempDataSet.Tables.Remove(dataTable);
                         }
                         finally
                         {
                             Provider.EndUpdate(conn);
-                            // If Update threw, the table is still in the temporary DataSet.
+                            // The table leaves the temporary DataSet here, also when Update threw.
                             if (dataTable.DataSet != null)
                             {
                                 dataTable.DataSet.Tables.Remove(dataTable);
@@ -782,12 +781,11 @@ namespace Sage.Data.AOF
                             // Only rows matching rowState are written. The default overload passes
                             // CurrentRows.
                             Provider.Update(tempDataSet, rowState, dataAdapter);
-                            tempDataSet.Tables.Remove(dataTable);
                         }
                         finally
                         {
                             Provider.EndUpdate(conn);
-                            // If Update threw, the table is still in the temporary DataSet.
+                            // The table leaves the temporary DataSet here, also when Update threw.
                             if (dataTable.DataSet != null)
                             {
                                 dataTable.DataSet.Tables.Remove(dataTable);
