@@ -211,21 +211,21 @@ namespace Sage.Data.AOF
 					IDbCommand updateCommand = selectCommand.Connection.CreateCommand();
 					updateCommand.CommandType = CommandType.StoredProcedure;
 					updateCommand.CommandText =
-						selectCommand.CommandText.TrimEnd(new char[0]) + "_UPDATE";
+						selectCommand.CommandText.TrimEnd() + "_UPDATE";
 
 					da.UpdateCommand = updateCommand;
 
 					IDbCommand insertCommand = selectCommand.Connection.CreateCommand();
 					insertCommand.CommandType = CommandType.StoredProcedure;
 					insertCommand.CommandText =
-						selectCommand.CommandText.TrimEnd(new char[0]) + "_INSERT";
+						selectCommand.CommandText.TrimEnd() + "_INSERT";
 
 					da.InsertCommand = insertCommand;
 
 					IDbCommand deleteCommand = selectCommand.Connection.CreateCommand();
 					deleteCommand.CommandType = CommandType.StoredProcedure;
 					deleteCommand.CommandText =
-						selectCommand.CommandText.TrimEnd(new char[0]) + "_DELETE";
+						selectCommand.CommandText.TrimEnd() + "_DELETE";
 
 					da.DeleteCommand = deleteCommand;
 				}
@@ -278,9 +278,9 @@ namespace Sage.Data.AOF
 			//removes call from the command text
 			string text = commandText.Remove(0, 5);
 
-			int nParenIndex = text.IndexOf("[!");
-			if(nParenIndex > 0)
-				text = text.Substring(0, nParenIndex).TrimEnd();
+			int tokenIndex = text.IndexOf("[!");
+			if(tokenIndex > 0)
+				text = text.Substring(0, tokenIndex).TrimEnd();
 			return text;
 		}
 
@@ -294,11 +294,11 @@ namespace Sage.Data.AOF
 			ParameterInfo[] aParams = null;
 			//regex to match defined parameters
 			//Match tokens in the form [!Type:Description] OR [!Type:SourceColumn:RowVersion:Description]
-			Regex rc = new Regex(@"\[\!(?'type'\w+)\:(?'sourceColumn'\w+)\:(?'rowVersion'\w+)\:(?'name'[^\]\:]+)\]" +
+			Regex tokenRegex = new Regex(@"\[\!(?'type'\w+)\:(?'sourceColumn'\w+)\:(?'rowVersion'\w+)\:(?'name'[^\]\:]+)\]" +
 				@"|\[\!(?'type'\w+)\:(?'name'[^\]\:]+)\]");
 
 			//find all matches
-			MatchCollection matchColl = rc.Matches(commandText);
+			MatchCollection matchColl = tokenRegex.Matches(commandText);
 
 			aParams = new ParameterInfo[matchColl.Count];
 
@@ -314,7 +314,7 @@ namespace Sage.Data.AOF
 					rowVer = DataRowVersion.Default.ToString();
 
 				aParams[i] = new ParameterInfo(name, srcCol,
-					(DataRowVersion)(rowVer.Length > 0 ? Enum.Parse(typeof(System.Data.DataRowVersion), rowVer, true) : DataRowVersion.Default),
+					(DataRowVersion)Enum.Parse(typeof(DataRowVersion), rowVer, true),
 					(DbType)Enum.Parse(typeof(DbType), type, true), token);
 			}
 
@@ -356,11 +356,11 @@ namespace Sage.Data.AOF
 				//Then parameter values are in DataTable
 				else if(parameters != null && parameters.Contains(Constants.ParameterRow))
 				{
-					System.Data.DataRow parameterRow = parameters.GetValue(Constants.ParameterRow) as System.Data.DataRow;
+					DataRow parameterRow = parameters.GetValue(Constants.ParameterRow) as DataRow;
 					if(parameterRow.Table.Columns.Contains(pinfo.SourceColumn))
 						param.Value = parameterRow[pinfo.SourceColumn];
 					else
-						throw new System.ArgumentException(param.ParameterName);
+						throw new ArgumentException(param.ParameterName);
 				}
 
 				command.Parameters.Add(param);
@@ -378,7 +378,7 @@ namespace Sage.Data.AOF
 		/// <returns>The commandText with each parameter token replaced by its parameter marker.</returns>
 		protected virtual string BindParametersToCommandText(IDbCommand command, string commandText, WorkingSet parameters)
 		{
-			var returnText = commandText;
+			string returnText = commandText;
 			ParameterInfo[] definedParams = GetDefinedParameters(commandText);
 
 			//for all defined parameters, set the value according to the managed provider: each token,
@@ -470,7 +470,7 @@ namespace Sage.Data.AOF
 			try
 			{
 				IDbTransaction dbTransaction = connection.BeginTransaction(isoLevel);
-				TransactionInfo tInfo = new TransactionInfo(dbTransaction, (IDataAccessProvider)this);
+				TransactionInfo tInfo = new TransactionInfo(dbTransaction, this);
 
 				_transactionId = TransactionPool.Add(tInfo);
 			}
@@ -494,7 +494,7 @@ namespace Sage.Data.AOF
 			try
 			{
 				IDbTransaction dbTransaction = connection.BeginTransaction();
-				TransactionInfo tInfo = new TransactionInfo(dbTransaction, (IDataAccessProvider)this);
+				TransactionInfo tInfo = new TransactionInfo(dbTransaction, this);
 
 				_transactionId = TransactionPool.Add(tInfo);
 			}
@@ -520,7 +520,7 @@ namespace Sage.Data.AOF
 			try
 			{
 				IDbTransaction dbTransaction = connection.BeginTransaction();
-				TransactionInfo tInfo = new TransactionInfo(dbTransaction, (IDataAccessProvider)this, timeout);
+				TransactionInfo tInfo = new TransactionInfo(dbTransaction, this, timeout);
 
 				_transactionId = TransactionPool.Add(tInfo);
 			}
