@@ -187,7 +187,7 @@ namespace Sage.Data.AOF
         /// </summary>
         public static string RawCommandsGroup
         {
-            get { return "RAW_DB_COMMANDS"; }
+            get { return DbCommandFactory._rawcommandGroup; }
         }
         /// <summary>
         /// Database provider instance.
@@ -223,7 +223,7 @@ namespace Sage.Data.AOF
         /// </summary>
         public bool InTransaction
         {
-            get { return !(_transactionId == _invalidTransaction); }
+            get { return _transactionId != _invalidTransaction; }
         }
 
 
