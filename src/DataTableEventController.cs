@@ -259,15 +259,9 @@ namespace Sage.Data.AOF
 					handler.DynamicInvoke(parameters);
 					if(args.Row.HasErrors)
 					{
-						RowColumnException rcException = null;
 						if(this.MakeRowErrorsExceptions)
 						{
-							rcException = new RowColumnException(args.Row, args.Action);
-						}
-
-						if(rcException != null)
-						{
-							throw rcException;
+							throw new RowColumnException(args.Row, args.Action);
 						}
 					}
 				}
@@ -293,15 +287,9 @@ namespace Sage.Data.AOF
 					handler.DynamicInvoke(parameters);
 					if(args.Row.HasErrors)
 					{
-						RowColumnException rcException = null;
 						if(this.MakeColumnErrorsExceptions)
 						{
-							rcException = new RowColumnException(args.Row, DataRowAction.Nothing);
-						}
-
-						if(rcException != null)
-						{
-							throw rcException;
+							throw new RowColumnException(args.Row, DataRowAction.Nothing);
 						}
 					}
 				}
