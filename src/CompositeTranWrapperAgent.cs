@@ -55,7 +55,7 @@ namespace Sage.Data.AOF
                 beginner.Activate(this.workingSet);
 
                 //encorce the transaction name with all sub agents
-                foreach (Sage.AOF.IAgent curAgent in this.SubAgents)
+                foreach (IAgent curAgent in this.SubAgents)
                 {
                     if (curAgent is DataAgentBase)
                     {
@@ -77,8 +77,8 @@ namespace Sage.Data.AOF
             if (this.AutoCreateTransaction)
             {
                 // Commit happens only after every sub agent succeeded.
-                CommitTransactionAgent comitter = new CommitTransactionAgent(this.TransactionName);
-                comitter.Activate(this.workingSet);
+                CommitTransactionAgent committer = new CommitTransactionAgent(this.TransactionName);
+                committer.Activate(this.workingSet);
             }
 		}    
 		#endregion protected methods
@@ -88,7 +88,7 @@ namespace Sage.Data.AOF
 		/// Rolls back only a transaction named by this wrapper and still present in the working
 		/// set, then rethrows as a DataException.
 		/// </summary>
-		private void OnActivationError(object sender, Sage.AOF.OnAgentErrorEventArgs args)
+		private void OnActivationError(object sender, OnAgentErrorEventArgs args)
 		{
 			//rollback transactions at beginning 			
 			if(this.TransactionName.Length > 0)
@@ -101,7 +101,7 @@ namespace Sage.Data.AOF
 					IConnectionInfo connection;
 					//get the connection to use to created the DataAccessor
 					int TID				= (int)this.workingSet.GetValue(this.TransactionName);
-					connection			= (Sage.Data.AOF.IConnectionInfo)this.workingSet.GetValue(DataAgentBase.GetWorkingSetConnectionKeyForTransactionName(this.TransactionName));
+					connection			= (IConnectionInfo)this.workingSet.GetValue(DataAgentBase.GetWorkingSetConnectionKeyForTransactionName(this.TransactionName));
 					// Rebuilds an accessor from the stored connection and transaction id, since
 					// the failing agent's accessor is not available here.
 					DataAccessor facade = new DataAccessor(connection,TID);

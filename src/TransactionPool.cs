@@ -102,8 +102,8 @@ namespace Sage.Data.AOF
 							info.Provider.ReleaseConnection( connection ) ;
 						}
 						catch ( Exception e ) {
-							Sage.Diagnostics.EventLogger.WriteMessage("Transaction Pool", e.Message, 
-								Sage.Diagnostics.MessageType.Error) ;
+							EventLogger.WriteMessage("Transaction Pool", e.Message, 
+								MessageType.Error) ;
 						}
 						finally {
 							if ( connection != null ) {
@@ -115,8 +115,8 @@ namespace Sage.Data.AOF
 							StringTable.GetString("TransactionTimeoutFormat"), info.Creator, info.LastAccessed) ;
 
 						//Log the rollback to the application event log.
-						Sage.Diagnostics.EventLogger.WriteMessage("Transaction Pool", message, 
-							Sage.Diagnostics.MessageType.Information) ;
+						EventLogger.WriteMessage("Transaction Pool", message, 
+							MessageType.Information) ;
 					}
 				}
 				if ( removedIds != null ) {
