@@ -77,13 +77,13 @@ namespace Sage.Data.AOF
 				foreach(string XmlFile in XmlFiles)
 				{
 					XPathNavigator cmdNav = new XPathDocument(XmlFile).CreateNavigator();
-					XPathNodeIterator cgni = cmdNav.Select("//CommandGroup");
+					XPathNodeIterator commandGroupNodes = cmdNav.Select("//CommandGroup");
 
-					while(cgni.MoveNext())
+					while(commandGroupNodes.MoveNext())
 					{
-						string commandGroupId = cgni.Current.GetAttribute("Name", String.Empty);
+						string commandGroupId = commandGroupNodes.Current.GetAttribute("Name", String.Empty);
 
-						XPathNodeIterator dbTypeNodes = cgni.Current.SelectChildren(@"DbType", String.Empty);
+						XPathNodeIterator dbTypeNodes = commandGroupNodes.Current.SelectChildren(@"DbType", String.Empty);
 						Hashtable dbTypeHashTable = new Hashtable(dbTypeNodes.Count);
 						while(dbTypeNodes.MoveNext())
 						{
